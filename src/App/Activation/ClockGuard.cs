@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
+using Localizer = App.Activation.Strings;
 
 namespace App.Activation
 {

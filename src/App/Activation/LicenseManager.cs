@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Threading;
 using Norsarel.Licensing;
+using Localizer = App.Activation.Strings;
 
 namespace App.Activation
 {

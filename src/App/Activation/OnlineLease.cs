@@ -8,6 +8,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Norsarel.Licensing;
+using Localizer = App.Activation.Strings;
 
 namespace App.Activation
 {
@@ -319,7 +320,7 @@ namespace App.Activation
         /// Without an entitlement list, the license's own product field decides. Both comparisons
         /// ignore case.
         /// </summary>
-        private static bool CoversProduct(LicenseData license)
+        internal static bool CoversProduct(LicenseData license)
         {
             if ((license.Entitlements == null))
             {
@@ -546,6 +547,13 @@ namespace App.Activation
         {
             try
             {
+                // ASPSESSIONS_LEASE_SERVER (for example http://127.0.0.1:8765) replaces the scheme,
+                // host and port of both endpoints; the paths stay.
+                string server = Environment.GetEnvironmentVariable("ASPSESSIONS_LEASE_SERVER");
+                if ((string.IsNullOrEmpty(server) == false))
+                {
+                    url = new Uri(new Uri(server), new Uri(url).AbsolutePath).ToString();
+                }
                 // OR-ing adds TLS 1.2 to the process-wide setting without removing the protocols
                 // already enabled.
                 ServicePointManager.SecurityProtocol = (ServicePointManager.SecurityProtocol | SecurityProtocolType.Tls12);

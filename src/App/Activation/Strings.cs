@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Globalization;
+using Localizer = App.Activation.Strings;
 
 // Zweisprachigkeit (DE/EN): bei UI-Kultur Deutsch der deutsche Text, sonst der englische.
 namespace App.Activation

@@ -127,6 +127,8 @@ namespace NinjaTrader.NinjaScript.Indicators.MilaBex
 					Print("ASPSessions: " + LicenseManager.StatusMessage + Strings.Localize(
 						"  Geräte-Anforderung (in den Indikator-Einstellungen):\n",
 						"  Device request (in the indicator settings):\n") + LicenseService.GetHardwareSummary());
+					// The license window opens once per process, on the chart's dispatcher.
+					if (ChartControl != null) ((DispatcherObject)ChartControl).Dispatcher.InvokeAsync(new Action(() => global::App.Activation.LicenseWindow.OpenLicenseWindow(Window.GetWindow(ChartControl), true)));
 				}
 			}
 			else if (State == State.Terminated)
