@@ -68,7 +68,10 @@ namespace ASPSessions.Tests
             LicenseData lifetime = License("Lifetime", "2026-01-01T00:00:00Z");
 
             Assert.True(LicenseValidator.Validate(byEntitlement, MachineId, Report, Now).IsValid);
-            Assert.True(LicenseValidator.Validate(lifetime, MachineId, Report, Now).IsValid);
+            LicenseResult result = LicenseValidator.Validate(lifetime, MachineId, Report, Now);
+            Assert.True(result.IsValid);
+            Assert.Null(result.Expiry);
+            Assert.DoesNotContain("valid until", result.Message);
         }
 
         [Theory]

@@ -18,12 +18,12 @@ namespace App.Activation
         }
 
         /// <summary>
-        /// The expiry of the first entitlement for this product, or null when there is none or it
-        /// cannot be read.
+        /// The expiry of the first entitlement for this product, or null when the license is of
+        /// kind Lifetime, there is none or it cannot be read.
         /// </summary>
         internal static DateTime? GetExpiry(LicenseData license)
         {
-            if (((license == null) || (license.Entitlements == null)))
+            if ((((license == null) || (license.Kind == "Lifetime")) || (license.Entitlements == null)))
             {
                 return default(DateTime?);
             }
