@@ -40,7 +40,7 @@ namespace App.Activation
 
         /// <summary>
         /// Checks, in this order: a license at all, this product, this computer, its hardware and,
-        /// unless the kind is Lifetime, the expiry. A license without expiry passes here;
+        /// the expiry, which a Lifetime license does not have. A license without expiry passes here;
         /// LicenseManager.AllowRun decides whether it runs.
         /// </summary>
         internal static LicenseResult Validate(LicenseData license, string machineId, string hardwareReport, DateTime nowUtc)
@@ -62,7 +62,7 @@ namespace App.Activation
                 return LicenseResult.CreateInvalid(Localizer.Localize("Die Hardware-Bindung der Lizenz passt nicht zu diesem Rechner.", "The license's hardware binding does not match this computer."));
             }
             DateTime? expiry = GetExpiry(license);
-            if (((license.Kind != "Lifetime") && expiry.HasValue) && (nowUtc >= expiry.Value))
+            if ((expiry.HasValue && (nowUtc >= expiry.Value)))
             {
                 return LicenseResult.CreateInvalid(Localizer.Localize("Lizenz abgelaufen am ", "License expired on ") + expiry.Value.ToLocalTime().ToString("g"));
             }
