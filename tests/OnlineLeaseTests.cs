@@ -73,6 +73,45 @@ namespace ASPSessions.Tests
             Assert.False(OnlineLease.LastWasError);
         }
 
+        [Fact]
+        public void RemoveOnlineLicense_reports_a_lease_it_could_not_delete()
+        {
+            Directory.CreateDirectory(LicensePaths.SharedDirectory);
+            File.WriteAllBytes(LicensePaths.LeaseLicense, new byte[100]);
+            // An immutable file cannot be deleted, not even by root; without chattr the case cannot be built.
+            if (Chattr("+i") != 0)
+                return;
+            try
+            {
+                OnlineLease.RemoveOnlineLicense();
+                Assert.True(File.Exists(LicensePaths.LeaseLicense));
+            }
+            finally
+            {
+                Chattr("-i");
+                File.Delete(LicensePaths.LeaseLicense);
+            }
+
+            Assert.StartsWith("Could not remove the online license: ", OnlineLease.LastMessage);
+            Assert.True(OnlineLease.LastWasError);
+        }
+
+        private static int Chattr(string flag)
+        {
+            try
+            {
+                using (Process process = Process.Start(new ProcessStartInfo("chattr", flag + " \"" + LicensePaths.LeaseLicense + "\"") { UseShellExecute = false }))
+                {
+                    process.WaitForExit();
+                    return process.ExitCode;
+                }
+            }
+            catch (Exception)
+            {
+                return -1;
+            }
+        }
+
         [Theory]
         [InlineData("asp-abcde-fghjk-mnpqr-stvwx", "ASPABCDEFGHJKMNPQRSTVWX", true)]
         [InlineData("ABCDE FGHJK MNPQR STVWX", "ASPABCDEFGHJKMNPQRSTVWX", true)]

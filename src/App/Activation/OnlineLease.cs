@@ -229,11 +229,13 @@ namespace App.Activation
         }
 
         /// <summary>
-        /// Each delete is attempted separately and failures are ignored. Imported license files are
-        /// left alone, so the Refresh may still find a valid license.
+        /// Each delete is attempted separately, and a failed one is reported as an error instead of
+        /// the removal. Imported license files are left alone, so the Refresh may still find a
+        /// valid license.
         /// </summary>
         internal static void RemoveOnlineLicense()
         {
+            string failure = null;
             try
             {
                 if (File.Exists(LicensePaths.OnlineKey))
@@ -241,8 +243,9 @@ namespace App.Activation
                     File.Delete(LicensePaths.OnlineKey);
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                failure = ex.Message;
             }
             try
             {
@@ -251,10 +254,18 @@ namespace App.Activation
                     File.Delete(LicensePaths.LeaseLicense);
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                failure = ex.Message;
             }
-            SetStatus(Localizer.Localize("Online-Lizenz auf diesem Rechner entfernt.", "Online license removed from this computer."));
+            if ((failure != null))
+            {
+                SetError((Localizer.Localize("Online-Lizenz konnte nicht entfernt werden: ", "Could not remove the online license: ") + failure));
+            }
+            else
+            {
+                SetStatus(Localizer.Localize("Online-Lizenz auf diesem Rechner entfernt.", "Online license removed from this computer."));
+            }
             LicenseManager.Refresh();
         }
 
