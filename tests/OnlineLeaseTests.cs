@@ -80,7 +80,10 @@ namespace ASPSessions.Tests
             File.WriteAllBytes(LicensePaths.LeaseLicense, new byte[100]);
             // An immutable file cannot be deleted, not even by root; without chattr the case cannot be built.
             if (Chattr("+i") != 0)
+            {
+                File.Delete(LicensePaths.LeaseLicense);
                 return;
+            }
             try
             {
                 OnlineLease.RemoveOnlineLicense();
