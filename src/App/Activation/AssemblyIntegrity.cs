@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
-using Localizer = App.Activation.Strings;
 
 namespace App.Activation
 {
@@ -112,7 +111,7 @@ namespace App.Activation
             string expected = ("ASPSessions|" + 1 + "|" + hash);
             if ((CryptoHelper.FixedTimeEquals(payload, Encoding.ASCII.GetBytes(expected)) == false))
             {
-                throw new CryptographicException(Localizer.Localize("ASPSessions.dll wurde veraendert. Bitte das Original-Paket erneut importieren.", "ASPSessions.dll was modified. Please import the original package again."));
+                throw new CryptographicException(Strings.Localize("ASPSessions.dll wurde veraendert. Bitte das Original-Paket erneut importieren.", "ASPSessions.dll was modified. Please import the original package again."));
             }
         }
     }

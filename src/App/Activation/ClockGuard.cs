@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
-using Localizer = App.Activation.Strings;
 
 namespace App.Activation
 {
@@ -53,7 +52,7 @@ namespace App.Activation
             if (((nowUtc.AddMinutes(5) < expectedNow)
                         || (nowUtc.AddMinutes(5) < highestSeenUtc)))
             {
-                throw new CryptographicException(Localizer.Localize("Zurueckgestellte Windows-Uhr erkannt. Bitte Uhrzeit korrigieren.", "A set-back Windows clock was detected. Please correct the time."));
+                throw new CryptographicException(Strings.Localize("Zurueckgestellte Windows-Uhr erkannt. Bitte Uhrzeit korrigieren.", "A set-back Windows clock was detected. Please correct the time."));
             }
             // The stored time only ever moves forward.
             if ((nowUtc > highestSeenUtc))

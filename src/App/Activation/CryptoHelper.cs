@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Security.Cryptography;
 using Norsarel.Licensing;
-using Localizer = App.Activation.Strings;
 
 namespace App.Activation
 {
@@ -52,7 +51,7 @@ namespace App.Activation
             if ((((package == null) || (package.Length < 68)) || (package[0] != SignedFormat))
                         || ((package[1] | (package[2] << 8) | (package[3] << 16)) != (package.Length - 68)))
             {
-                throw new InvalidDataException(Localizer.Localize("Ungueltiges signiertes Paket.", "Invalid signed package."));
+                throw new InvalidDataException(Strings.Localize("Ungueltiges signiertes Paket.", "Invalid signed package."));
             }
             byte[] signature = new byte[64];
             byte[] payload = new byte[(package.Length - 68)];
@@ -60,7 +59,7 @@ namespace App.Activation
             Buffer.BlockCopy(package, 68, payload, 0, payload.Length);
             if ((DelegatedPackage.VerifySignature(SessionConstants.EncodedBlob, payload, signature) == false))
             {
-                throw new CryptographicException(Localizer.Localize("Signatur ungueltig: Daten wurden veraendert oder stammen nicht vom Hersteller.", "Invalid signature: the data was modified or does not come from the vendor."));
+                throw new CryptographicException(Strings.Localize("Signatur ungueltig: Daten wurden veraendert oder stammen nicht vom Hersteller.", "Invalid signature: the data was modified or does not come from the vendor."));
             }
             return payload;
         }
@@ -70,7 +69,7 @@ namespace App.Activation
         {
             if (((data == null) || (data.Length < 32)) || ((data.Length % 16) != 0))
             {
-                throw new CryptographicException(Localizer.Localize("Lizenzdaten unvollstaendig.", "License data incomplete."));
+                throw new CryptographicException(Strings.Localize("Lizenzdaten unvollstaendig.", "License data incomplete."));
             }
             using (Aes aes = Aes.Create())
             {
@@ -94,7 +93,7 @@ namespace App.Activation
             byte[] plain = DecryptLicense(data);
             if (((plain.Length > 0) && (plain[0] == DelegatedPackage.FormatVersion)))
             {
-                throw new InvalidDataException(Localizer.Localize("Eine Online-Lizenz ist keine Lizenzdatei.", "An online license is not a license file."));
+                throw new InvalidDataException(Strings.Localize("Eine Online-Lizenz ist keine Lizenzdatei.", "An online license is not a license file."));
             }
             return LicenseData.Deserialize(UnwrapSignedPackage(plain));
         }

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Threading;
 using Norsarel.Licensing;
-using Localizer = App.Activation.Strings;
 
 namespace App.Activation
 {
@@ -17,7 +16,7 @@ namespace App.Activation
         /// One guard serves every license source, so they share one highest-seen time.
         /// </summary>
         private static readonly ClockGuard clock = new ClockGuard(Path.Combine(LicensePaths.DataDirectory, "beta-clock.dat"));
-        private static volatile LicenseResult current = LicenseResult.CreateInvalid(Localizer.Localize("Keine Lizenz importiert.", "No license imported."));
+        private static volatile LicenseResult current = LicenseResult.CreateInvalid(Strings.Localize("Keine Lizenz importiert.", "No license imported."));
         private static Timer pollTimer;
         private static long trialUntilTicks;
         internal static event Action Changed;
@@ -80,7 +79,7 @@ namespace App.Activation
                 if ((result.IsValid && result.Expiry.HasValue)
                             && (DateTime.UtcNow >= result.Expiry.Value))
                 {
-                    return Localizer.Localize("Die Beta-Lizenz ist abgelaufen. Bitte Verlaengerung oder Lifetime-Lizenz anfordern.", "The Beta license has expired. Please request an extension or a Lifetime license.");
+                    return Strings.Localize("Die Beta-Lizenz ist abgelaufen. Bitte Verlaengerung oder Lifetime-Lizenz anfordern.", "The Beta license has expired. Please request an extension or a Lifetime license.");
                 }
                 string onlineMessage = OnlineLease.LastMessage;
                 if (((string.IsNullOrEmpty(onlineMessage) == false)
@@ -173,18 +172,18 @@ namespace App.Activation
                 }
                 bool isLifetime = (entitlement != null)
                             && (entitlement.Note == "Lifetime");
-                string message = Localizer.Localize("Online-Lizenz aktiv", "Online license active")
-                            + (isLifetime ? " · Lifetime" : ((entitlement != null) && (entitlement.Note == "Test")) ? Localizer.Localize(" · Testphase", " · Trial") : Localizer.Localize(" · Abo", " · Subscription"))
-                            + Localizer.Localize(" · gueltig bis ", " · valid until ")
+                string message = Strings.Localize("Online-Lizenz aktiv", "Online license active")
+                            + (isLifetime ? " · Lifetime" : ((entitlement != null) && (entitlement.Note == "Test")) ? Strings.Localize(" · Testphase", " · Trial") : Strings.Localize(" · Abo", " · Subscription"))
+                            + Strings.Localize(" · gueltig bis ", " · valid until ")
                             + result.Expiry.Value.ToLocalTime().ToString("g")
-                            + Localizer.Localize(" (verlaengert sich automatisch online)", " (renews automatically online)")
+                            + Strings.Localize(" (verlaengert sich automatisch online)", " (renews automatically online)")
                             + " · "
                             + license.LicenseId;
                 return new LicenseResult(true, message, license);
             }
             catch (Exception ex)
             {
-                return LicenseResult.CreateInvalid((Localizer.Localize("Online-Lizenz ungueltig: ", "Online license invalid: ") + ex.Message));
+                return LicenseResult.CreateInvalid((Strings.Localize("Online-Lizenz ungueltig: ", "Online license invalid: ") + ex.Message));
             }
         }
         private static LicenseResult LoadLicenseFile(string path)
@@ -204,7 +203,7 @@ namespace App.Activation
             }
             catch (Exception ex)
             {
-                return LicenseResult.CreateInvalid((Localizer.Localize("Lizenzpruefung fehlgeschlagen: ", "License check failed: ") + ex.Message));
+                return LicenseResult.CreateInvalid((Strings.Localize("Lizenzpruefung fehlgeschlagen: ", "License check failed: ") + ex.Message));
             }
         }
 
@@ -245,14 +244,14 @@ namespace App.Activation
                             }
                             else
                             {
-                                result = lease ?? shared ?? product ?? LicenseResult.CreateInvalid(Localizer.Localize("Keine Lizenz importiert.", "No license imported."));
+                                result = lease ?? shared ?? product ?? LicenseResult.CreateInvalid(Strings.Localize("Keine Lizenz importiert.", "No license imported."));
                             }
                         }
                     }
                 }
                 catch (Exception ex)
                 {
-                    result = LicenseResult.CreateInvalid((Localizer.Localize("Lizenzpruefung fehlgeschlagen: ", "License check failed: ") + ex.Message));
+                    result = LicenseResult.CreateInvalid((Strings.Localize("Lizenzpruefung fehlgeschlagen: ", "License check failed: ") + ex.Message));
                 }
                 // Handlers fire only when validity or the message text changes. They run inside
                 // the lock, and each exception is swallowed so one handler cannot stop the others.

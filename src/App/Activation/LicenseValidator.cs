@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using Norsarel.Licensing;
-using Localizer = App.Activation.Strings;
 
 namespace App.Activation
 {
@@ -47,27 +46,27 @@ namespace App.Activation
         {
             if ((license == null))
             {
-                return LicenseResult.CreateInvalid(Localizer.Localize("Ungueltige Lizenz.", "Invalid license."));
+                return LicenseResult.CreateInvalid(Strings.Localize("Ungueltige Lizenz.", "Invalid license."));
             }
             if (((string.Equals(license.Product, "ASPSessions", StringComparison.OrdinalIgnoreCase) || OnlineLease.CoversProduct(license)) == false))
             {
-                return LicenseResult.CreateInvalid(Localizer.Localize("Die Lizenz gilt nicht fuer ASPSessions.", "The license does not cover ASPSessions."));
+                return LicenseResult.CreateInvalid(Strings.Localize("Die Lizenz gilt nicht fuer ASPSessions.", "The license does not cover ASPSessions."));
             }
             if ((string.Equals(LicenseService.NormalizeId(license.MachineId), machineId, StringComparison.Ordinal) == false))
             {
-                return LicenseResult.CreateInvalid(Localizer.Localize("Die Lizenz gehoert zu einem anderen Rechner.", "The license belongs to a different computer."));
+                return LicenseResult.CreateInvalid(Strings.Localize("Die Lizenz gehoert zu einem anderen Rechner.", "The license belongs to a different computer."));
             }
             if ((LicenseService.HardwareMatches(license.HardwareProof, hardwareReport) == false))
             {
-                return LicenseResult.CreateInvalid(Localizer.Localize("Die Hardware-Bindung der Lizenz passt nicht zu diesem Rechner.", "The license's hardware binding does not match this computer."));
+                return LicenseResult.CreateInvalid(Strings.Localize("Die Hardware-Bindung der Lizenz passt nicht zu diesem Rechner.", "The license's hardware binding does not match this computer."));
             }
             DateTime? expiry = GetExpiry(license);
             if ((expiry.HasValue && (nowUtc >= expiry.Value)))
             {
-                return LicenseResult.CreateInvalid(Localizer.Localize("Lizenz abgelaufen am ", "License expired on ") + expiry.Value.ToLocalTime().ToString("g"));
+                return LicenseResult.CreateInvalid(Strings.Localize("Lizenz abgelaufen am ", "License expired on ") + expiry.Value.ToLocalTime().ToString("g"));
             }
-            return new LicenseResult(true, Localizer.Localize("Lizenz aktiv · ", "License active · ") + license.Kind
-                        + (expiry.HasValue ? (Localizer.Localize(" · gueltig bis ", " · valid until ") + expiry.Value.ToLocalTime().ToString("g")) : "")
+            return new LicenseResult(true, Strings.Localize("Lizenz aktiv · ", "License active · ") + license.Kind
+                        + (expiry.HasValue ? (Strings.Localize(" · gueltig bis ", " · valid until ") + expiry.Value.ToLocalTime().ToString("g")) : "")
                         + " · " + license.LicenseId, license);
         }
     }

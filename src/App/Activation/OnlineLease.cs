@@ -8,7 +8,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Norsarel.Licensing;
-using Localizer = App.Activation.Strings;
 
 namespace App.Activation
 {
@@ -213,7 +212,7 @@ namespace App.Activation
             string normalized = NormalizeKey(key);
             if ((KeyPattern.IsMatch(normalized) == false))
             {
-                return SetError(Localizer.Localize("Ungueltiger Lizenzschluessel. Format: ASP-XXXXX-XXXXX-XXXXX-XXXXX", "Invalid license key. Format: ASP-XXXXX-XXXXX-XXXXX-XXXXX"));
+                return SetError(Strings.Localize("Ungueltiger Lizenzschluessel. Format: ASP-XXXXX-XXXXX-XXXXX-XXXXX", "Invalid license key. Format: ASP-XXXXX-XXXXX-XXXXX-XXXXX"));
             }
             try
             {
@@ -221,9 +220,9 @@ namespace App.Activation
             }
             catch (Exception ex)
             {
-                return SetError((Localizer.Localize("Schluessel konnte nicht gespeichert werden: ", "Could not store the key: ") + ex.Message));
+                return SetError((Strings.Localize("Schluessel konnte nicht gespeichert werden: ", "Could not store the key: ") + ex.Message));
             }
-            SetStatus(Localizer.Localize("Online-Aktivierung laeuft …", "Online activation in progress …"));
+            SetStatus(Strings.Localize("Online-Aktivierung laeuft …", "Online activation in progress …"));
             QueueOnlineCheck(true);
             return lastMessage;
         }
@@ -260,11 +259,11 @@ namespace App.Activation
             }
             if ((failure != null))
             {
-                SetError((Localizer.Localize("Online-Lizenz konnte nicht entfernt werden: ", "Could not remove the online license: ") + failure));
+                SetError((Strings.Localize("Online-Lizenz konnte nicht entfernt werden: ", "Could not remove the online license: ") + failure));
             }
             else
             {
-                SetStatus(Localizer.Localize("Online-Lizenz auf diesem Rechner entfernt.", "Online license removed from this computer."));
+                SetStatus(Strings.Localize("Online-Lizenz auf diesem Rechner entfernt.", "Online license removed from this computer."));
             }
             LicenseManager.Refresh();
         }
@@ -287,7 +286,7 @@ namespace App.Activation
                 }
                 catch (Exception ex)
                 {
-                    SetError((Localizer.Localize("Online-Pruefung fehlgeschlagen: ", "Online check failed: ") + ex.Message));
+                    SetError((Strings.Localize("Online-Pruefung fehlgeschlagen: ", "Online check failed: ") + ex.Message));
                 }
                 finally
                 {
@@ -379,7 +378,7 @@ namespace App.Activation
             if (((LicenseService.IsValidHash(machineId) == false)
                         || (LicenseService.ParseHardwareReport(hardwareReport).Count < 2)))
             {
-                SetError(Localizer.Localize("Hardware konnte nicht gelesen werden. Bitte NinjaTrader neu starten.", "Hardware could not be read. Please restart NinjaTrader."));
+                SetError(Strings.Localize("Hardware konnte nicht gelesen werden. Bitte NinjaTrader neu starten.", "Hardware could not be read. Please restart NinjaTrader."));
                 return;
             }
             // The revocation list is refreshed first, so InstallLease validates against the newest
@@ -392,7 +391,7 @@ namespace App.Activation
             request.HardwareProof = hardwareReport;
             request.Product = "ASPSessions";
             request.Client = ("ASPSessions/" + ClientVersion);
-            request.Language = Localizer.Localize("de", "en");
+            request.Language = Strings.Localize("de", "en");
             // Only "pending" loops. There are at most 30 waits of 2 to 15 seconds each, up to 450
             // seconds on this pool thread, and other checks are blocked meanwhile. If every reply
             // is pending, the loop falls through to the message below.
@@ -403,7 +402,7 @@ namespace App.Activation
                 // kept.
                 if ((response == null))
                 {
-                    SetError(Localizer.Localize("Server nicht erreichbar – letzte Online-Lizenz bleibt gueltig bis zu ihrem Ablauf.", "Server not reachable – the last online license stays valid until it expires."));
+                    SetError(Strings.Localize("Server nicht erreichbar – letzte Online-Lizenz bleibt gueltig bis zu ihrem Ablauf.", "Server not reachable – the last online license stays valid until it expires."));
                     return;
                 }
                 if ((response.Status == "ok"))
@@ -417,7 +416,7 @@ namespace App.Activation
                 {
                     if ((attempt == 0))
                     {
-                        SetStatus(Localizer.Localize("Online-Lizenz wird ausgestellt …", "Online license is being issued …"));
+                        SetStatus(Strings.Localize("Online-Lizenz wird ausgestellt …", "Online license is being issued …"));
                     }
                     Thread.Sleep(TimeSpan.FromSeconds(Math.Max(2, Math.Min(15, response.RetryAfter))));
                     continue;
@@ -440,10 +439,10 @@ namespace App.Activation
                     }
                     LicenseManager.Refresh();
                 }
-                SetError((string.IsNullOrEmpty(response.Message) ? (Localizer.Localize("Online-Aktivierung abgelehnt (", "Online activation rejected (") + (response.Code + ")")) : response.Message));
+                SetError((string.IsNullOrEmpty(response.Message) ? (Strings.Localize("Online-Aktivierung abgelehnt (", "Online activation rejected (") + (response.Code + ")")) : response.Message));
                 return;
             }
-            SetStatus(Localizer.Localize("Aktivierung angenommen – die Online-Lizenz wird in Kuerze bereitgestellt (automatische Pruefung alle 15 Min.).", "Activation accepted – the online license will be provided shortly (automatic check every 15 min)."));
+            SetStatus(Strings.Localize("Aktivierung angenommen – die Online-Lizenz wird in Kuerze bereitgestellt (automatische Pruefung alle 15 Min.).", "Activation accepted – the online license will be provided shortly (automatic check every 15 min)."));
         }
         /// <summary>
         /// A lease is written only after it passes the size bounds, the delegation and revocation
@@ -474,11 +473,11 @@ namespace App.Activation
             if (((string.Equals(LicenseService.NormalizeId(license.MachineId), LicenseService.GetMachineId(), StringComparison.Ordinal) == false)
                         || (LicenseService.HardwareMatches(license.HardwareProof, LicenseService.GetHardwareReport()) == false)))
             {
-                throw new CryptographicException(Localizer.Localize("Online-Lizenz gehoert zu einem anderen Rechner.", "Online license belongs to a different computer."));
+                throw new CryptographicException(Strings.Localize("Online-Lizenz gehoert zu einem anderen Rechner.", "Online license belongs to a different computer."));
             }
             Directory.CreateDirectory(LicensePaths.SharedDirectory);
             ClockGuard.SaveFileAtomically(LicensePaths.LeaseLicense, package);
-            SetStatus(Localizer.Localize("Online-Lizenz aktualisiert.", "Online license updated."));
+            SetStatus(Strings.Localize("Online-Lizenz aktualisiert.", "Online license updated."));
             LicenseManager.Refresh();
         }
 

@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.Globalization;
-using Localizer = App.Activation.Strings;
 
 // Zweisprachigkeit (DE/EN): bei UI-Kultur Deutsch der deutsche Text, sonst der englische.
 namespace App.Activation
@@ -542,13 +541,13 @@ namespace App.Activation
                 || ca <= cb || cert.MaxLeaseDays < 1 || cert.MaxLeaseDays > 62
                 || cert.Kinds == null || cert.Products == null)
             {
-                return Localizer.Localize("Ungueltiges Delegations-Zertifikat.", "Invalid delegation certificate.");
+                return Strings.Localize("Ungueltiges Delegations-Zertifikat.", "Invalid delegation certificate.");
             }
             // When no revocation list is available, the revocation check is skipped. Serials are
             // compared ordinally, so case matters.
             if (crl != null && crl.Contains(cert.Serial))
             {
-                return Localizer.Localize("Der Online-Signierschluessel wurde widerrufen. Bitte Indikator online neu aktivieren.", "The online signing key was revoked. Please activate the indicator online again.");
+                return Strings.Localize("Der Online-Signierschluessel wurde widerrufen. Bitte Indikator online neu aktivieren.", "The online signing key was revoked. Please activate the indicator online again.");
             }
             System.DateTime issued;
             // An online licence must be version 3, must carry at least one entitlement, and must
@@ -556,20 +555,20 @@ namespace App.Activation
             if (license == null || license.Version != 3 || license.Entitlements == null
                 || license.Entitlements.Length == 0 || !LicenseValidator.TryParseUtc(license.IssuedUtc, out issued))
             {
-                return Localizer.Localize("Ungueltige Online-Lizenz.", "Invalid online license.");
+                return Strings.Localize("Ungueltige Online-Lizenz.", "Invalid online license.");
             }
             // The issue time must fall within the key's own validity window, with both ends
             // inclusive.
             if (issued < cb || issued > ca)
             {
-                return Localizer.Localize("Online-Lizenz ausserhalb der Gueltigkeit des Signierschluessels.", "Online license outside the signing key's validity.");
+                return Strings.Localize("Online-Lizenz ausserhalb der Gueltigkeit des Signierschluessels.", "Online license outside the signing key's validity.");
             }
             // The key stays usable until NotAfter plus MaxLeaseDays, because a licence issued at
             // the last moment of the key's validity may run that long. For example, NotAfter at
             // day 100 with MaxLeaseDays 30 is rejected after day 130.
             if (now > ca.AddDays(cert.MaxLeaseDays))
             {
-                return Localizer.Localize("Der Online-Signierschluessel ist abgelaufen.", "The online signing key has expired.");
+                return Strings.Localize("Der Online-Signierschluessel ist abgelaufen.", "The online signing key has expired.");
             }
             // For example, a licence issued on day 10 under MaxLeaseDays 14 may carry expiries
             // after day 10 and up to day 24.
@@ -580,19 +579,19 @@ namespace App.Activation
                 // entitlement. Kind names must match exactly, including case.
                 if (e == null || e.Kind == "Lifetime" || System.Array.IndexOf(cert.Kinds, e.Kind) < 0)
                 {
-                    return Localizer.Localize("Online-Lizenz enthaelt einen nicht erlaubten Lizenztyp.", "Online license contains a license kind that is not allowed.");
+                    return Strings.Localize("Online-Lizenz enthaelt einen nicht erlaubten Lizenztyp.", "Online license contains a license kind that is not allowed.");
                 }
                 // A "*" entry in Products admits every product. Otherwise the product name must
                 // appear exactly as listed.
                 if (System.Array.IndexOf(cert.Products, "*") < 0 && System.Array.IndexOf(cert.Products, e.Product) < 0)
                 {
-                    return Localizer.Localize("Online-Lizenz enthaelt ein nicht erlaubtes Produkt.", "Online license contains a product that is not allowed.");
+                    return Strings.Localize("Online-Lizenz enthaelt ein nicht erlaubtes Produkt.", "Online license contains a product that is not allowed.");
                 }
                 System.DateTime x;
                 // Each expiry must lie strictly after the issue time and no later than maxExpiry.
                 if (!LicenseValidator.TryParseUtc(e.ExpiryUtc, out x) || x <= issued || x > maxExpiry)
                 {
-                    return Localizer.Localize("Online-Lizenz hat eine unzulaessige Laufzeit.", "Online license has an invalid duration.");
+                    return Strings.Localize("Online-Lizenz hat eine unzulaessige Laufzeit.", "Online license has an invalid duration.");
                 }
             }
             // null means every check passed. Callers treat any non-null value as the error text to
