@@ -128,7 +128,7 @@ namespace NinjaTrader.NinjaScript.Indicators.MilaBex
 						"  Geräte-Anforderung (in den Indikator-Einstellungen):\n",
 						"  Device request (in the indicator settings):\n") + LicenseService.GetHardwareSummary());
 					// The license window opens once per process, on the chart's dispatcher.
-					if (ChartControl != null) ((DispatcherObject)ChartControl).Dispatcher.InvokeAsync(new Action(() => global::App.Activation.LicenseWindow.OpenLicenseWindow(Window.GetWindow(ChartControl), true)));
+					if (ChartControl != null) ChartControl.Dispatcher.InvokeAsync(() => global::App.Activation.LicenseWindow.OpenLicenseWindow(Window.GetWindow(ChartControl), true));
 				}
 			}
 			else if (State == State.Terminated)
@@ -526,7 +526,7 @@ namespace NinjaTrader.NinjaScript.Indicators.MilaBex
 		{
 			// Posts the dialog to the dispatcher so it opens after the property setter has
 			// returned.
-			Dispatcher.CurrentDispatcher.BeginInvoke(new Action(AnzeigeLicenseImportShow), Array.Empty<object>());
+			Dispatcher.CurrentDispatcher.BeginInvoke(new Action(AnzeigeLicenseImportShow));
 		}
 
 		private string anzeigeLicenseStatus;
@@ -556,7 +556,7 @@ namespace NinjaTrader.NinjaScript.Indicators.MilaBex
 			// Changed can arrive while no chart is attached; the refresh is dropped then.
 			NinjaTrader.Gui.Chart.ChartControl ct = ChartControl;
 			if (ct == null) return;
-			((DispatcherObject)ct).Dispatcher.InvokeAsync(new Action(ApplyLicenseRefresh));
+			ct.Dispatcher.InvokeAsync(ApplyLicenseRefresh);
 		}
 
 		private void ApplyLicenseRefresh()
