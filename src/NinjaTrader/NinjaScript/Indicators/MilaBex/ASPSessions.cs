@@ -113,7 +113,7 @@ namespace NinjaTrader.NinjaScript.Indicators.MilaBex
 				// The translucent brushes are built once here from the colour and opacity
 				// settings. They must exist before the first OnBarUpdate paints with them.
 				UpdateOpacityBrushes();
-				notifyClosing = false;
+				terminated = false;
 				LicenseManager.StartPolling();
 				// The flag keeps a second DataLoaded from subscribing twice, which would queue two
 				// refreshes per license change.
@@ -135,14 +135,14 @@ namespace NinjaTrader.NinjaScript.Indicators.MilaBex
 			{
 				// Set before cleanup so any OnRender still queued draws nothing once the indicator
 				// is terminated.
-				notifyClosing = true;
+				terminated = true;
 				if (licenseHandlerAttached)
 				{
 					LicenseManager.Changed -= DispatchLicenseRefresh;
 					licenseHandlerAttached = false;
 				}
 				if (trialFormat != null) { trialFormat.Dispose(); trialFormat = null; }
-				if (trialAboutFormat != null) { trialAboutFormat.Dispose(); trialAboutFormat = null; }
+				if (licenseNoticeFormat != null) { licenseNoticeFormat.Dispose(); licenseNoticeFormat = null; }
 				// Frees this chart's row in the shared hint registry so other products' notices
 				// move back down.
 				ReleaseTrialHint();
@@ -311,7 +311,7 @@ namespace NinjaTrader.NinjaScript.Indicators.MilaBex
 		private TimeZoneInfo chartTimeZoneInfo;
 		
 		// True once the indicator has been terminated: suppress rendering
-		private bool notifyClosing;
+		private bool terminated;
 		
 		// Pre-computed translucent brushes (built in State.DataLoaded)
 		private SolidColorBrush time1SolidBrush, time2SolidBrush, time3SolidBrush, time4SolidBrush;
@@ -320,7 +320,7 @@ namespace NinjaTrader.NinjaScript.Indicators.MilaBex
 		private TextFormat trialFormat;
 		
 		// Textformat für den Lizenzhinweis
-		private TextFormat trialAboutFormat;
+		private TextFormat licenseNoticeFormat;
 
 		// Chart, in dessen Hinweis-Registry dieser Indikator eine Zeile belegt
 		private object ownerChartControl;
@@ -357,7 +357,7 @@ namespace NinjaTrader.NinjaScript.Indicators.MilaBex
 		protected override void OnRender(ChartControl chartControl, ChartScale chartScale)
 		{
 			// Terminated has already disposed the text formats, so a late render pass stops here.
-			if (notifyClosing) return;
+			if (terminated) return;
 			base.OnRender(chartControl, chartScale);
 			if (!LicenseManager.AllowRun)
 			{
@@ -492,14 +492,14 @@ namespace NinjaTrader.NinjaScript.Indicators.MilaBex
 			// Without a render target or panel nothing can be drawn; an empty text draws no empty
 			// box.
 			if (RenderTarget == null || ChartPanel == null || string.IsNullOrEmpty(text)) return;
-			if (trialAboutFormat == null)
-				trialAboutFormat = new SharpDX.DirectWrite.TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory,
+			if (licenseNoticeFormat == null)
+				licenseNoticeFormat = new SharpDX.DirectWrite.TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory,
 					"Arial", SharpDX.DirectWrite.FontWeight.Bold,
 					SharpDX.DirectWrite.FontStyle.Normal, 15f);
 			const float pad = 8f;
 			const float margin = 12f;
 			using (SharpDX.DirectWrite.TextLayout layout = new SharpDX.DirectWrite.TextLayout(
-				NinjaTrader.Core.Globals.DirectWriteFactory, text, trialAboutFormat,
+				NinjaTrader.Core.Globals.DirectWriteFactory, text, licenseNoticeFormat,
 				Math.Max(100f, ChartPanel.W - 24f), 240f))
 			{
 				float w = layout.Metrics.Width;
