@@ -771,17 +771,11 @@ namespace NinjaTrader.NinjaScript.Indicators.MilaBex
 		[Display(ResourceType = typeof(Strings), Name = nameof(Strings.TimeRange2Opacity), Description = nameof(Strings.TimeRange2Opacity_d), Order = 7, GroupName = nameof(Strings.Grp_Range2))]
 		public int TimeRange2Opacity
 		{ get; set; }
-		#endregion
-
-		#region Properties - Range 2
 		
 		[NinjaScriptProperty]
 		[Display(ResourceType = typeof(Strings), Name = nameof(Strings.ShowBox2), Description = nameof(Strings.ShowBox2_d), Order = 2, GroupName = nameof(Strings.Grp_Range2))]
 		public bool ShowBox2
 		{ get; set; }
-		#endregion
-		
-		#region Properties - Range 2
 		
 		[NinjaScriptProperty]
 		[Display(ResourceType = typeof(Strings), Name = nameof(Strings.RefTimeZone2), Description = nameof(Strings.RefTimeZone2_d), Order = 3, GroupName = nameof(Strings.Grp_Range2))]
@@ -826,17 +820,11 @@ namespace NinjaTrader.NinjaScript.Indicators.MilaBex
 		[Display(ResourceType = typeof(Strings), Name = nameof(Strings.TimeRange3Opacity), Description = nameof(Strings.TimeRange3Opacity_d), Order = 7, GroupName = nameof(Strings.Grp_Range3))]
 		public int TimeRange3Opacity
 		{ get; set; }
-		#endregion
-
-		#region Properties - Range 3
 		
 		[NinjaScriptProperty]
 		[Display(ResourceType = typeof(Strings), Name = nameof(Strings.ShowBox3), Description = nameof(Strings.ShowBox3_d), Order = 2, GroupName = nameof(Strings.Grp_Range3))]
 		public bool ShowBox3
 		{ get; set; }
-		#endregion
-		
-		#region Properties - Range 3
 		
 		[NinjaScriptProperty]
 		[Display(ResourceType = typeof(Strings), Name = nameof(Strings.RefTimeZone3), Description = nameof(Strings.RefTimeZone3_d), Order = 3, GroupName = nameof(Strings.Grp_Range3))]
@@ -881,17 +869,11 @@ namespace NinjaTrader.NinjaScript.Indicators.MilaBex
 		[Display(ResourceType = typeof(Strings), Name = nameof(Strings.TimeRange4Opacity), Description = nameof(Strings.TimeRange4Opacity_d), Order = 7, GroupName = nameof(Strings.Grp_Range4))]
 		public int TimeRange4Opacity
 		{ get; set; }
-		#endregion
-
-		#region Properties - Range 4
 		
 		[NinjaScriptProperty]
 		[Display(ResourceType = typeof(Strings), Name = nameof(Strings.ShowBox4), Description = nameof(Strings.ShowBox4_d), Order = 2, GroupName = nameof(Strings.Grp_Range4))]
 		public bool ShowBox4
 		{ get; set; }
-		#endregion
-		
-		#region Properties - Range 4
 		
 		[NinjaScriptProperty]
 		[Display(ResourceType = typeof(Strings), Name = nameof(Strings.RefTimeZone4), Description = nameof(Strings.RefTimeZone4_d), Order = 3, GroupName = nameof(Strings.Grp_Range4))]
